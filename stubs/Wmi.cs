@@ -29,7 +29,7 @@ namespace QuabeNix.Diagnostics
             var table = new DataTable(match.Groups[2].Value);
             var columns = match.Groups[1].Value.Split(',').Select(item => item.Trim()).ToList();
             columns.ForEach(column => table.Columns.Add(column, typeof(object)));
-            foreach (var properties in Instances(match.Groups[2].Value))
+            foreach (var properties in Instances(match.Groups[2].Value, columns))
             {
                 var row = table.NewRow();
                 foreach (var column in columns)
@@ -48,17 +48,18 @@ namespace QuabeNix.Diagnostics
             return table;
         }
 
-        private static IEnumerable<Dictionary<string, object>> Instances(string className)
+        private static IEnumerable<Dictionary<string, object>> Instances(string className, List<string> columns)
         {
             switch (className.ToLowerInvariant())
             {
                 case "win32_process":
                 case "win32_perfrawdata_perfproc_process":
                     var timestamp = (ulong)DateTime.UtcNow.ToFileTimeUtc();
+                    var countHandles = columns.Contains("HandleCount", StringComparer.OrdinalIgnoreCase);
                     return Directory.GetDirectories("/proc")
                         .Select(Path.GetFileName)
                         .Where(name => name.All(char.IsDigit))
-                        .Select(name => Process(int.Parse(name), timestamp))
+                        .Select(name => Process(int.Parse(name), timestamp, countHandles))
                         .Where(item => item != null)
                         .ToList();
 
@@ -81,7 +82,7 @@ namespace QuabeNix.Diagnostics
         }
 
         [CanBeNull]
-        private static Dictionary<string, object> Process(int pid, ulong timestamp)
+        private static Dictionary<string, object> Process(int pid, ulong timestamp, bool countHandles)
         {
             try
             {
@@ -91,22 +92,11 @@ namespace QuabeNix.Diagnostics
                 var fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
                 var status = Fields(File.ReadAllText(directory + "/status"));
                 long Kilobytes(string name) => long.Parse(status.GetValueOrDefault(name)?.Split(' ')[0] ?? "0");
-                int handles;
-                try
-                {
-                    handles = Directory.GetFileSystemEntries(directory + "/fd").Length;
-                }
-                catch (UnauthorizedAccessException)
-                {
-                    handles = 0;
-                }
-
-                return Properties(
+                var result = Properties(
                     "ProcessId", pid,
                     "IDProcess", pid,
                     "ParentProcessId", int.Parse(fields[1]),
                     "Name", stat.Substring(stat.IndexOf('(') + 1, stat.LastIndexOf(')') - stat.IndexOf('(') - 1),
-                    "HandleCount", handles,
                     "PageFaults", long.Parse(fields[7]) + long.Parse(fields[9]),
                     // Higher runs first, as ps's pri
                     "Priority", 39 - int.Parse(fields[15]),
@@ -117,6 +107,20 @@ namespace QuabeNix.Diagnostics
                     "WorkingSetPrivate", Kilobytes("RssAnon") * 1024,
                     "PercentProcessorTime", (long.Parse(fields[11]) + long.Parse(fields[12])) * UnitsPerClockTick,
                     "TimeStamp_Sys100NS", timestamp);
+                // Listing the open files is the costly part: only for the query that asks
+                if (countHandles)
+                {
+                    try
+                    {
+                        result["HandleCount"] = Directory.GetFileSystemEntries(directory + "/fd").Length;
+                    }
+                    catch (UnauthorizedAccessException)
+                    {
+                        result["HandleCount"] = 0;
+                    }
+                }
+
+                return result;
             }
             catch (IOException)
             {

@@ -2,8 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Mono.Data.Sqlite;
+using QuabeNix.Threading;
 using Xunit;
 
 namespace QuabeNix.ZALVOTOInventory.Tests
@@ -69,20 +69,7 @@ namespace QuabeNix.ZALVOTOInventory.Tests
         }
 
         public static bool WaitFor(TimeSpan timeout, Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!Holds(condition))
-            {
-                if (watch.Elapsed > timeout)
-                {
-                    return false;
-                }
-
-                Thread.Sleep(200);
-            }
-
-            return true;
-        }
+            => Threads.WaitFor(timeout, () => Holds(condition));
 
         private static bool Holds(Func<bool> condition)
         {
