@@ -64,16 +64,13 @@ namespace QuabeNix.Diagnostics
                         .ToList();
 
                 case "win32_processor":
-                    // A row a physical package, each with its distinct cores
+                    // A row a physical package, each with its logical processors
                     return File.ReadAllText("/proc/cpuinfo")
                         .Split(new[] { "\n\n" }, StringSplitOptions.RemoveEmptyEntries)
                         .Select(Fields)
                         .Where(item => item.ContainsKey("processor"))
                         .GroupBy(item => item.GetValueOrDefault("physical id"))
-                        .Select(package => Properties(
-                            "NumberOfCores", package.Select(item => item.GetValueOrDefault("core id") ?? item["processor"])
-                                .Distinct()
-                                .Count()))
+                        .Select(package => Properties("NumberOfLogicalProcessors", package.Count()))
                         .ToList();
 
                 default:

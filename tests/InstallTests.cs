@@ -31,6 +31,17 @@ namespace QuabeNix.ZALVOTOInventory.Tests
             Assert.False(File.Exists(Path.Combine(valteZo, wake + ".log")));
         }
 
+        [Fact]
+        public void Install_FailsWithTheCopysErrorWhenTheCopyEndsWithoutItsLock()
+        {
+            var exeFolder = TestProgram.CopyTo(TestProgram.NewFolder("agent", "bin", "monitor"));
+
+            var result = TestProgram.Run(exeFolder, "install unknown");
+
+            Assert.NotEqual(0, result.ExitCode);
+            Assert.Equal("<Error Type=\"System.Exception\" Message=\"\" />", result.Error.Trim());
+        }
+
         private static string Install(string exeFolder, string command)
         {
             var result = TestProgram.Run(exeFolder, "install " + command);

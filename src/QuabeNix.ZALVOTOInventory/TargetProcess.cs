@@ -20,12 +20,12 @@ namespace QuabeNix.ZALVOTOInventory
             {
                 if (!_processorCount.HasValue)
                 {
-                    var data = Wmi.QueryTable("SELECT NumberOfCores FROM Win32_Processor");
-                    if (data.Columns.Contains("NumberOfCores"))
+                    var data = Wmi.QueryTable("SELECT NumberOfLogicalProcessors FROM Win32_Processor");
+                    if (data.Columns.Contains("NumberOfLogicalProcessors"))
                     {
                         _processorCount = data.Rows
                             .Cast<DataRow>()
-                            .Sum(item => item["NumberOfCores"].Reflect()
+                            .Sum(item => item["NumberOfLogicalProcessors"].Reflect()
                                 .AsInt());
                     }
                     else

@@ -128,7 +128,8 @@ namespace QuabeNix.ZALVOTOInventory
                 command)
             {
                 WorkingDirectory = directoryName,
-                UseShellExecute = true
+                UseShellExecute = false,
+                RedirectStandardError = true
             }));
             if (!Threads.WaitFor(TimeSpan.FromSeconds(30),
                 () => File.Exists(lockFileName)))
