@@ -74,7 +74,7 @@ namespace QuabeNix.ZALVOTOInventory {
                         logLines.Add("Mac Addresses:");
                         logLines.AddRange(item.Value.Item1);
                         logLines.Add("Ip and subnets:");
-                        logLines.AddRange(item.Value.Item2.Select(asdf => $"{asdf.Item1} - {asdf.Item2}"));
+                        logLines.AddRange(item.Value.Item2.Select(ipAndSubnet => $"{ipAndSubnet.Item1} - {ipAndSubnet.Item2}"));
                     });
 
                     WriteLog(string.Join(Environment.NewLine, logLines), EventLogEntryType.Information);
