@@ -185,9 +185,9 @@ namespace QuabeNix.ZALVOTOInventory
         private static bool Run(string[] args)
         {
             CommandOptions? option = null;
-            if (Enum.TryParse(args[0], out CommandOptions option1))
+            if (Enum.TryParse(args[0], out CommandOptions parsedOption))
             {
-                option = option1;
+                option = parsedOption;
             }
 
             if (option != null)
