@@ -110,7 +110,7 @@ namespace QuabeNix.ZALVOTOInventory
                         value.CpuUsage = performance.CpuUsage;
                         value.ProcessorTime = performance.ProcessorTime;
                         value.Timestamp = performance.Timestamp;
-                        value.CpuTime = (int)(value.ProcessorTime / 10000000);
+                        value.CpuTime = (int)(value.ProcessorTime / TimeSpan.TicksPerSecond);
                         if (value.Pid > 0 &&
                             performance.WorkingSetPrivate > 0)
                         {
